@@ -42,7 +42,7 @@ namespace Complex.Update
                 Process p2 = Process.Start(newPath, "/passive");
                 p2.WaitForExit();
                 File.Delete(newPath);
-                if(appPath != null)
+                if(!string.IsNullOrEmpty(appPath))
                 Process.Start(appPath, "");
             }
         }
