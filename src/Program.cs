@@ -57,19 +57,21 @@ namespace Complex.Update
 
             string[] productnames = products.GetSubKeyNames();
 
+            using (products)
             foreach (string productname in productnames)
             {
-                RegistryKey product = products.OpenSubKey(productname);
+                using (RegistryKey product = products.OpenSubKey(productname))
                 if (product != null)
                 {
                     string displayname = (string) product.GetValue("DisplayName");
-                    if (displayname != null && displayname.Contains(productDisplayName))
+                    if (displayname != null && displayname == productDisplayName)
                     {
                         string uninstall_string = (string) product.GetValue("UninstallString");
                         int start = uninstall_string == null ? -1 : uninstall_string.IndexOf('{');
                         if (start < 0)
                             continue;
-                        string guid = uninstall_string.Substring(start);
+                        int end = uninstall_string.IndexOf('}', start);
+                        string guid = end < 0 ? uninstall_string.Substring(start) : uninstall_string.Substring(start, end - start + 1);
                         return guid;
                     }
                 }
