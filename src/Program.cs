@@ -35,12 +35,12 @@ namespace Complex.Update
                 var guid = GetGuid(unInstallName);
                 if (guid != null)
                 {
-                    var p1 = Process.Start("msiexec.exe", "/x " + guid + " /passive");
-                    p1.WaitForExit();
+                    var uninstall = Process.Start("msiexec.exe", "/x " + guid + " /passive");
+                    uninstall.WaitForExit();
                 }
 
-                Process p2 = Process.Start(newPath, "/passive");
-                p2.WaitForExit();
+                Process install = Process.Start(newPath, "/passive");
+                install.WaitForExit();
                 File.Delete(newPath);
                 if(!string.IsNullOrEmpty(appPath))
                 Process.Start(appPath, "");
