@@ -64,7 +64,7 @@ namespace Complex.Update
                 if (product != null)
                 {
                     string displayname = (string) product.GetValue("DisplayName");
-                    if (displayname != null && displayname == productDisplayName)
+                    if (displayname == productDisplayName)
                     {
                         string uninstall_string = (string) product.GetValue("UninstallString");
                         int start = uninstall_string == null ? -1 : uninstall_string.IndexOf('{');
